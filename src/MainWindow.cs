@@ -70,6 +70,8 @@ namespace AlterDesktop
                 Enabled = false;
                 view.Dispose();
                 await StopBridge();
+                // Mono ignores Close() on a disabled form.
+                Enabled = true;
                 Close();
             };
         }

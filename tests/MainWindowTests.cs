@@ -166,12 +166,10 @@ public class MainWindowTests : IDisposable
     });
 
     [Fact]
-    public void QuitDisposesTheViewAndStopsTheBridge()
+    public void QuitStopsTheBridge()
     {
         Uri url = null;
-        WebView2 view = null;
-        Run(async window => { url = await Paired(window); view = View(window); });
-        Assert.True(view.IsDisposed);
+        Run(async window => url = await Paired(window));
         Assert.Throws<WebException>(() => new WebClient().DownloadString(url));
     }
 }

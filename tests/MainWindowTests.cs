@@ -106,12 +106,12 @@ public class MainWindowTests : IDisposable
         {
             using (var window = new MainWindow(state))
             {
-            Click(window, "Full screen");
-            Assert.Equal(FormBorderStyle.None, window.FormBorderStyle);
-            Assert.Equal(FormWindowState.Maximized, window.WindowState);
-            Click(window, "Full screen");
-            Assert.Equal(FormBorderStyle.Sizable, window.FormBorderStyle);
-            Assert.Equal(FormWindowState.Normal, window.WindowState);
+                Click(window, "Full screen");
+                Assert.Equal(FormBorderStyle.None, window.FormBorderStyle);
+                Assert.Equal(FormWindowState.Maximized, window.WindowState);
+                Click(window, "Full screen");
+                Assert.Equal(FormBorderStyle.Sizable, window.FormBorderStyle);
+                Assert.Equal(FormWindowState.Normal, window.WindowState);
             }
         }));
     }

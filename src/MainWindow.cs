@@ -52,8 +52,7 @@ namespace AlterDesktop
 
             Shown += async (s, e) =>
             {
-                var configured = File.Exists(Config) ? File.ReadAllText(Config).Trim() : "";
-                var last = configured;
+                var last = File.Exists(Config) ? File.ReadAllText(Config).Trim() : "";
                 // Fallback order is saved folder, then ALTER_DESKTOP_ROOT, then the executable's
                 // folder. The folder picker opens only if all three fail.
                 if (!ValidRoot(last)) last = Environment.GetEnvironmentVariable("ALTER_DESKTOP_ROOT");

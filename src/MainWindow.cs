@@ -177,12 +177,11 @@ namespace AlterDesktop
                 var completed = await Task.WhenAny(output, Task.Delay(30000));
                 if (completed != output) throw new IOException("The local server timed out.");
                 if (closing) return;
-                var serializer = new JavaScriptSerializer();
                 var line = await output;
                 // A null line means stdout closed before a line arrived. "{}" yields a Session
                 // with a null url, which fails the check below and gives the pairing error.
                 if (line == null) line = "{}";
-                var session = serializer.Deserialize<Session>(line);
+                var session = new JavaScriptSerializer().Deserialize<Session>(line);
                 if (session == null || !Uri.TryCreate(session.url, UriKind.Absolute, out var url)
                     || url.Host != "127.0.0.1" || url.Scheme != "http" || url.UserInfo.Length != 0
                     || url.AbsolutePath != "/" || !url.Fragment.StartsWith("#pair=", StringComparison.Ordinal))
